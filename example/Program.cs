@@ -32,7 +32,7 @@ namespace Example
 
         public static InMemoryContentLoader Pages() => new InMemoryContentLoader
         {
-            new PageData { ContentLink = new ContentReference(1), URLSegment = "", Name = "Start" },
+            new PageData { ContentLink = new ContentReference(1), Name = "Start" },
             new PageData { ContentLink = new ContentReference(2), ParentLink = new ContentReference(1), URLSegment = "about", Name = "About" },
             new PageData { ContentLink = new ContentReference(3), ParentLink = new ContentReference(2), URLSegment = "team", Name = "Team" }
         };
