@@ -46,9 +46,9 @@ namespace Tests
             Assert.IsType<NodeSegment>(((ContentRoute)engine.Routes["plain"]).Segments[1]);
             Assert.False(ContentRoute.UseTrailingSlash);
             engine.Uninitialize();
+            InitializationEngine service = Start(loader, HostType.Service);
             Route(engine.Routes.GetRouteData, "en/about/team.html");
             Assert.Equal("en/about/team.html", seen);
-            InitializationEngine service = Start(loader, HostType.Service);
             Assert.True(ContentRoute.UseTrailingSlash);
             Assert.Empty(service.Routes);
         }
