@@ -57,18 +57,16 @@ namespace RewriteContentExtension
         {
             string url = base.GetVirtualPathSegment(requestContext, values);
             PageData page = null;
-            ContentReference nodeLink = null;
             // Empty results and URLs that already end in the extension are returned as they are,
             // so the extension is never added twice.
             if (!String.IsNullOrEmpty(url)
                 && !url.EndsWith(Settings.ContentExtension))
             {
                 ContentReference contentLink = GetContentLink(requestContext, values);
-                nodeLink = contentLink;
                 // The extension is added only when the route values give a content link that loads
                 // as PageData; for example "about/team" becomes "about/team.html".
                 if (contentLink != null
-                    && _contentLoader.TryGet(nodeLink, out page))
+                    && _contentLoader.TryGet(contentLink, out page))
                 {
                     url = url + Settings.ContentExtension;
                 }
